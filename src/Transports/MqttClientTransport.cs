@@ -17,7 +17,7 @@ internal sealed class MqttClientTransport : IEthernetTransport
     public bool IsConnected => _mqttClient?.Online == true;
     public string TransportInfo => $"MQTT Client → {_config.Host}:{_config.Port} (Sub: {_config.MqttSubscribeTopic}, Pub: {_config.MqttPublishTopic})";
 
-    private readonly ReceiveChannel _receiveChannel = new(4096);
+    private ReceiveChannel _receiveChannel = new(4096);
 
     public MqttClientTransport(EthernetTransportConfig config)
     {
@@ -31,6 +31,9 @@ internal sealed class MqttClientTransport : IEthernetTransport
 
     public async ValueTask ConnectAsync(CancellationToken cancellationToken = default)
     {
+        // A disconnect completes the channel, so every connect starts a fresh one.
+        _receiveChannel = new ReceiveChannel(4096);
+
         _mqttClient = new MqttTcpClient();
 
         try

@@ -13,7 +13,7 @@ internal sealed class TcpClientTransport : IEthernetTransport
     private readonly EthernetTransportConfig _config;
     private TcpClient _tcpClient;
     private bool _isDisposed;
-    private readonly ReceiveChannel _receiveChannel = new(capacity: 4096);
+    private ReceiveChannel _receiveChannel = new(capacity: 4096);
 
     /// <summary>
     /// False before the first connect and after disconnect, since the client is null then.
@@ -28,6 +28,9 @@ internal sealed class TcpClientTransport : IEthernetTransport
 
     public async ValueTask ConnectAsync(CancellationToken cancellationToken = default)
     {
+        // A disconnect completes the channel, so every connect starts a fresh one.
+        _receiveChannel = new ReceiveChannel(4096);
+
         _tcpClient = new TcpClient();
 
         // 绑定数据接收

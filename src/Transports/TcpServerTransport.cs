@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using CanLink.Core.Exceptions;
-using CanLink.Ethernet.Models;
-using CanLink.Ethernet.Services;
 using TouchSocket.Core;
 using TouchSocket.Sockets;
 
@@ -20,7 +18,7 @@ internal sealed class TcpServerTransport : IEthernetTransport
     /// </summary>
     private readonly List<TcpSessionClient> _clients = new();
     private readonly object _clientLock = new();
-    private readonly ReceiveChannel _receiveChannel = new(4096);
+    private ReceiveChannel _receiveChannel = new(4096);
 
     private TcpService? _tcpService;
     private bool _isDisposed;
@@ -45,6 +43,9 @@ internal sealed class TcpServerTransport : IEthernetTransport
 
     public async ValueTask ConnectAsync(CancellationToken cancellationToken = default)
     {
+        // A disconnect completes the channel, so every connect starts a fresh one.
+        _receiveChannel = new ReceiveChannel(4096);
+
         _tcpService = new TcpService();
 
         // 注册连接事件

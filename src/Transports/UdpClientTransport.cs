@@ -11,7 +11,7 @@ namespace CanLink.Ethernet.Transports;
 internal sealed class UdpClientTransport(EthernetTransportConfig config) : IEthernetTransport
 {
     private readonly EthernetTransportConfig _config = config;
-    private readonly ReceiveChannel _receiveChannel = new(4096);
+    private ReceiveChannel _receiveChannel = new(4096);
 
     private UdpSession? _udpSession;
     private bool _isDisposed;
@@ -25,6 +25,9 @@ internal sealed class UdpClientTransport(EthernetTransportConfig config) : IEthe
     /// <inheritdoc />
     public async ValueTask ConnectAsync(CancellationToken cancellationToken = default)
     {
+        // A disconnect completes the channel, so every connect starts a fresh one.
+        _receiveChannel = new ReceiveChannel(4096);
+
         _udpSession = new UdpSession();
 
         _udpSession.Received = (_, e) =>

@@ -14,7 +14,7 @@ namespace CanLink.Ethernet.Transports;
 internal sealed class UdpServerTransport(EthernetTransportConfig config) : IEthernetTransport
 {
     private readonly EthernetTransportConfig _config = config;
-    private readonly ReceiveChannel _receiveChannel = new(4096);
+    private ReceiveChannel _receiveChannel = new(4096);
 
     private UdpSession? _udpSession;
     private EndPoint? _remoteEndPoint;   // 最后通信的远端 EndPoint，用于发送响应
@@ -29,6 +29,9 @@ internal sealed class UdpServerTransport(EthernetTransportConfig config) : IEthe
     /// <inheritdoc />
     public async ValueTask ConnectAsync(CancellationToken cancellationToken = default)
     {
+        // A disconnect completes the channel, so every connect starts a fresh one.
+        _receiveChannel = new ReceiveChannel(4096);
+
         _udpSession = new UdpSession();
 
         _udpSession.Received = (_, e) =>
