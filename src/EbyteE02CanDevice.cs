@@ -324,8 +324,8 @@ public sealed class EbyteE02CanDevice : ICanDevice
     }
 
     /// <summary>
-    /// Returns the bytes consumed, always a multiple of 13. Parsing stops at the first record whose
-    /// DLC exceeds 8.
+    /// Returns the bytes consumed, always a multiple of 13. A record whose DLC exceeds 8 is skipped
+    /// whole, so the records behind it are still parsed.
     /// </summary>
     private int ParseAndEnqueue(byte[] buffer, int length)
     {
@@ -335,7 +335,8 @@ public sealed class EbyteE02CanDevice : ICanDevice
         {
             if (!TryParseFrame(buffer.AsSpan(offset, EbyteE02FrameParser.FrameSize), out var frame))
             {
-                break;
+                offset += EbyteE02FrameParser.FrameSize;
+                continue;
             }
 
             // With DropOldest a bounded write fails only after the writer is completed. In that

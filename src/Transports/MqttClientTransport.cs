@@ -34,6 +34,8 @@ internal sealed class MqttClientTransport : IEthernetTransport
         // A disconnect completes the channel, so every connect starts a fresh one.
         _receiveChannel = new ReceiveChannel(4096);
 
+        // A client left by an earlier connect is released before its field is replaced.
+        _mqttClient?.Dispose();
         _mqttClient = new MqttTcpClient();
 
         try

@@ -31,6 +31,8 @@ internal sealed class TcpClientTransport : IEthernetTransport
         // A disconnect completes the channel, so every connect starts a fresh one.
         _receiveChannel = new ReceiveChannel(4096);
 
+        // A client left by an earlier connect is released before its field is replaced.
+        _tcpClient?.Dispose();
         _tcpClient = new TcpClient();
 
         // 绑定数据接收

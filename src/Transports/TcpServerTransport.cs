@@ -46,6 +46,8 @@ internal sealed class TcpServerTransport : IEthernetTransport
         // A disconnect completes the channel, so every connect starts a fresh one.
         _receiveChannel = new ReceiveChannel(4096);
 
+        // A listener left by an earlier connect is released before its field is replaced.
+        _tcpService?.Dispose();
         _tcpService = new TcpService();
 
         // 注册连接事件
@@ -107,22 +109,31 @@ internal sealed class TcpServerTransport : IEthernetTransport
         var timeoutTask = Task.Delay(TimeSpan.FromSeconds(30), linkedCts.Token);
         // This checks every 200 ms and returns once any device is in the list. The listener keeps
         // running, so more devices can still join later.
-        while (true)
+        try
         {
-            cancellationToken.ThrowIfCancellationRequested();
-
-            lock (_clientLock)
+            while (true)
             {
-                if (_clients.Count > 0) return;
-            }
+                cancellationToken.ThrowIfCancellationRequested();
 
-            // 200ms 轮询间隔
-            await Task.WhenAny(Task.Delay(200, cancellationToken), timeoutTask).ConfigureAwait(false);
-            if (timeoutTask.IsCompleted)
-            {
-                throw new CanConnectionException(
-                    $"TCP Server 等待设备连接超时（30秒） {_config.Host}:{_config.Port}");
+                lock (_clientLock)
+                {
+                    if (_clients.Count > 0) return;
+                }
+
+                // 200ms 轮询间隔
+                await Task.WhenAny(Task.Delay(200, cancellationToken), timeoutTask).ConfigureAwait(false);
+                if (timeoutTask.IsCompleted)
+                {
+                    throw new CanConnectionException(
+                        $"TCP Server 等待设备连接超时（30秒） {_config.Host}:{_config.Port}");
+                }
             }
+        }
+        catch
+        {
+            // No device joined, so the listener is released and a retry can bind the port again.
+            await DisconnectAsync().ConfigureAwait(false);
+            throw;
         }
     }
 

@@ -28,6 +28,8 @@ internal sealed class UdpClientTransport(EthernetTransportConfig config) : IEthe
         // A disconnect completes the channel, so every connect starts a fresh one.
         _receiveChannel = new ReceiveChannel(4096);
 
+        // A session left by an earlier connect is released before its field is replaced.
+        _udpSession?.Dispose();
         _udpSession = new UdpSession();
 
         _udpSession.Received = (_, e) =>
@@ -50,8 +52,12 @@ internal sealed class UdpClientTransport(EthernetTransportConfig config) : IEthe
 
             await _udpSession.StartAsync(cancellationToken).ConfigureAwait(false);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex)
         {
+            // Nothing is bound after a failed or cancelled start, so IsConnected must read false.
+            _udpSession.Dispose();
+            _udpSession = null;
+            if (ex is OperationCanceledException) throw;
             throw new CanConnectionException($"UDP Client 启动失败 {_config.Host}:{_config.Port}", ex);
         }
     }

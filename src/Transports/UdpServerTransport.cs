@@ -32,6 +32,8 @@ internal sealed class UdpServerTransport(EthernetTransportConfig config) : IEthe
         // A disconnect completes the channel, so every connect starts a fresh one.
         _receiveChannel = new ReceiveChannel(4096);
 
+        // A session left by an earlier connect is released before its field is replaced.
+        _udpSession?.Dispose();
         _udpSession = new UdpSession();
 
         _udpSession.Received = (_, e) =>
@@ -57,8 +59,12 @@ internal sealed class UdpServerTransport(EthernetTransportConfig config) : IEthe
 
             await _udpSession.StartAsync(cancellationToken).ConfigureAwait(false);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex)
         {
+            // Nothing is bound after a failed or cancelled start, so IsConnected must read false.
+            _udpSession.Dispose();
+            _udpSession = null;
+            if (ex is OperationCanceledException) throw;
             throw new CanConnectionException($"UDP Server 绑定失败 {_config.Host}:{_config.Port}", ex);
         }
     }

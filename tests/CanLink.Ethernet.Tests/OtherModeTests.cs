@@ -20,6 +20,8 @@ public sealed class OtherModeTests
     public async Task TcpServerModeCarriesFramesBothWays()
     {
         var port = FreeTcpPort();
+        await Assert.ThrowsAsync<OperationCanceledException>(() =>
+            EthernetTransportFactory.CreateTcpServer("127.0.0.1", port).ConnectAsync(new CancellationToken(true)).AsTask());
         await using var device = new EbyteE02CanDevice(EthernetTransportFactory.CreateTcpServer("127.0.0.1", port), Config);
         var connecting = device.ConnectAsync();
         using var peer = new TcpClient();
@@ -65,6 +67,9 @@ public sealed class OtherModeTests
             new EthernetTransportConfig { Mode = EthernetTransportMode.UdpServer, Host = "127.0.0.1", Port = port }, Config);
         await device.ConnectAsync();
         await Assert.ThrowsAsync<CanSendException>(() => device.Channels[0].SendAsync(Frame).AsTask());
+        var taken = EthernetTransportFactory.CreateUdpServer("127.0.0.1", port);
+        await Assert.ThrowsAsync<CanConnectionException>(() => taken.ConnectAsync().AsTask());
+        Assert.False(taken.IsConnected);
 
         using var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         await peer.SendAsync(Convert.FromHexString(Frames.Record(7)), new IPEndPoint(IPAddress.Loopback, port));

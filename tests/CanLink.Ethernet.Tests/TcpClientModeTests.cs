@@ -82,7 +82,7 @@ public sealed class TcpClientModeTests
     }
 
     [Fact]
-    public async Task ReceivesJoinedRecordsAndStopsAtBadLength()
+    public async Task ReceivesJoinedRecordsAndSkipsBadLength()
     {
         await using var harness = await TcpDeviceHarness.StartAsync();
 
@@ -91,7 +91,7 @@ public sealed class TcpClientModeTests
             (await Frames.ReceiveAsync(harness.Channel, 3)).Select(Frames.Describe));
 
         await harness.WriteAsync(Frames.Record(4) + "09000000050000000000000000" + Frames.Record(6));
-        Assert.Equal("00000004 SD 04", Frames.Describe((await Frames.ReceiveAsync(harness.Channel, 1))[0]));
+        Assert.Equal(["00000004 SD 04", "00000006 SD 06"], (await Frames.ReceiveAsync(harness.Channel, 2)).Select(Frames.Describe));
         Assert.Equal(0, await Frames.CountLateAsync(harness.Channel));
     }
 
