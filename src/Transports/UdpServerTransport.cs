@@ -62,8 +62,7 @@ internal sealed class UdpServerTransport(EthernetTransportConfig config) : IEthe
         catch (Exception ex)
         {
             // Nothing is bound after a failed or cancelled start, so IsConnected must read false.
-            _udpSession.Dispose();
-            _udpSession = null;
+            await DisconnectAsync().ConfigureAwait(false);
             if (ex is OperationCanceledException) throw;
             throw new CanConnectionException($"UDP Server 绑定失败 {_config.Host}:{_config.Port}", ex);
         }
