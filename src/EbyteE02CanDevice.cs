@@ -25,7 +25,7 @@ namespace CanLink.Ethernet;
 public sealed class EbyteE02CanDevice : ICanDevice
 {
     public string DeviceName => "ECAN-E02";
-    public string SerialNumber { get; private set; }
+    public string? SerialNumber { get; private set; }
     public bool IsConnected { get; private set; }
     public IReadOnlyList<ICanChannel> Channels => _channels;
 

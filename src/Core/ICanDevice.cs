@@ -8,8 +8,8 @@ public interface ICanDevice : IAsyncDisposable
     /// <summary>设备名称。</summary>
     string DeviceName { get; }
 
-    /// <summary>设备序列号。</summary>
-    string SerialNumber { get; }
+    /// <summary>设备序列号；未连接过时为 null。</summary>
+    string? SerialNumber { get; }
 
     /// <summary>设备是否已连接。</summary>
     bool IsConnected { get; }

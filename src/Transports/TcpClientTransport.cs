@@ -11,7 +11,7 @@ namespace CanLink.Ethernet.Transports;
 internal sealed class TcpClientTransport : IEthernetTransport
 {
     private readonly EthernetTransportConfig _config;
-    private TcpClient _tcpClient;
+    private TcpClient? _tcpClient;
     private bool _isDisposed;
     private ReceiveChannel _receiveChannel = new(capacity: 4096);
 
