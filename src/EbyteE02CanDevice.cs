@@ -277,38 +277,38 @@ public sealed class EbyteE02CanDevice : ICanDevice
     /// </summary>
     private async Task ReceiveLoopAsync(CancellationToken cancellationToken)
     {
-        var ringBuffer = new byte[1024];
-        var ringDataLength = 0;
+        var buffer = new byte[1024];
+        var bufferedLength = 0;
 
         try
         {
             await foreach (var packet in _transport.ReadAllAsync(cancellationToken)
                                .ConfigureAwait(false))
             {
-                if (ringDataLength + packet.Length > ringBuffer.Length)
+                if (bufferedLength + packet.Length > buffer.Length)
                 {
                     // Grows to at least double. For example, 1020 bytes held in 1024 plus a
                     // 600-byte packet gives max(2048, 1620) = 2048.
-                    var expanded = new byte[Math.Max(ringBuffer.Length * 2, ringDataLength + packet.Length)];
-                    Buffer.BlockCopy(ringBuffer, 0, expanded, 0, ringDataLength);
-                    ringBuffer = expanded;
+                    var expanded = new byte[Math.Max(buffer.Length * 2, bufferedLength + packet.Length)];
+                    Buffer.BlockCopy(buffer, 0, expanded, 0, bufferedLength);
+                    buffer = expanded;
                 }
 
-                packet.Span.CopyTo(ringBuffer.AsSpan(ringDataLength));
-                ringDataLength += packet.Length;
+                packet.Span.CopyTo(buffer.AsSpan(bufferedLength));
+                bufferedLength += packet.Length;
 
-                var consumed = ParseAndEnqueue(ringBuffer, ringDataLength);
+                var consumed = ParseAndEnqueue(buffer, bufferedLength);
                 // Leftover bytes move to the front. For example, 30 bytes yield two frames (26
                 // consumed) and 4 bytes wait for the next packet.
                 if (consumed > 0)
                 {
-                    var remaining = ringDataLength - consumed;
+                    var remaining = bufferedLength - consumed;
                     if (remaining > 0)
                     {
-                        Buffer.BlockCopy(ringBuffer, consumed, ringBuffer, 0, remaining);
+                        Buffer.BlockCopy(buffer, consumed, buffer, 0, remaining);
                     }
 
-                    ringDataLength = remaining;
+                    bufferedLength = remaining;
                 }
             }
         }
@@ -373,7 +373,7 @@ public sealed class EbyteE02CanDevice : ICanDevice
         }
 
         var id = BinaryPrimitives.ReadUInt32BigEndian(slice.Slice(1, 4));
-        // Copied out because later packets overwrite the ring buffer.
+        // Copied out because later packets overwrite the receive buffer.
         var data = new byte[dlc];
         slice.Slice(5, dlc).CopyTo(data);
 
